@@ -1,0 +1,43 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// Opens the real YelpyClient form, an internal class with a private constructor, through reflection.
+// The registry lives under the HOME that the test command gives; each test gets its own data folder.
+static class Yelpy
+{
+    const BindingFlags Members = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+    static readonly Type Client = Assembly.Load("BurningCrusadeEchoClient").GetType("YelpyClient", true);
+    /// <summary>A fresh folder that is the client's XDG_DATA_HOME; its data folder is Yelpy inside it.</summary>
+    public static string NewHome()
+    {
+        string home = Path.Combine(Path.GetTempPath(), "yelpy-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(home, "Yelpy"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+        return home;
+    }
+
+    /// <summary>A WoW Forever folder with Wow.exe, chosen in wow-folder.txt; with the add-on when a version is given.</summary>
+    public static string Forever(string home, string version = "1.4.0", bool companion = true)
+    {
+        string folder = Path.Combine(home, "World of Warcraft", "_forever_"), addon = Path.Combine(folder, "Interface", "AddOns", "DungeonEcho");
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "Wow.exe"), "");
+        File.WriteAllText(Path.Combine(home, "Yelpy", "wow-folder.txt"), folder + Environment.NewLine);
+        if (version == null) return folder;
+        Directory.CreateDirectory(addon);
+        File.WriteAllText(Path.Combine(addon, "DungeonEcho.toc"), "## Interface: 20504\n## Version: " + version + "\n");
+        if (companion) foreach (string file in new[] { "Companion.lua", "CompanionRatings.lua" }) File.WriteAllText(Path.Combine(addon, file), "");
+        return folder;
+    }
+
+    public static Form Open() { return (Form)Activator.CreateInstance(Client, true); }
+    public static T Field<T>(Form form, string name) { return (T)Client.GetField(name, Members).GetValue(form); }
+    public static string Text(Form form, string control) { return Field<Control>(form, control).Text; }
+    public static object Call(Form form, string method, params object[] args) { return Client.GetMethod(name: method, bindingAttr: Members).Invoke(form, args); }
+
+}
