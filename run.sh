@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# ./run.sh test: builds the client and the tests, and runs the tests under Mono and Xvfb.
+# ./run.sh test: builds the client, the site stand-in and the tests, and runs the tests under Mono and Xvfb.
 # ./run.sh start: builds and starts the client.
 set -euo pipefail
 cd "$(dirname "$0")"

@@ -1,6 +1,10 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -12,6 +16,19 @@ static class Yelpy
 {
     const BindingFlags Members = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
     static readonly Type Client = Assembly.Load("BurningCrusadeEchoClient").GetType("YelpyClient", true);
+    public static readonly string Site = FreeSite();
+
+    // YELPY_SITE is read once, when the client's type starts, so every test talks to one loopback address.
+    static string FreeSite()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        string site = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+        probe.Stop();
+        Environment.SetEnvironmentVariable("YELPY_SITE", site);
+        return site;
+    }
+
     /// <summary>A fresh folder that is the client's XDG_DATA_HOME; its data folder is Yelpy inside it.</summary>
     public static string NewHome()
     {
@@ -40,4 +57,13 @@ static class Yelpy
     public static string Text(Form form, string control) { return Field<Control>(form, control).Text; }
     public static object Call(Form form, string method, params object[] args) { return Client.GetMethod(name: method, bindingAttr: Members).Invoke(form, args); }
 
+    /// <summary>Runs the form's Sync as its timer does: on the window's thread, with its messages pumped.</summary>
+    public static void Sync(Form form)
+    {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        var task = (Task)Call(form, "Sync");
+        for (DateTime until = DateTime.UtcNow.AddSeconds(40); !task.IsCompleted && DateTime.UtcNow < until; Thread.Sleep(5)) Application.DoEvents();
+        Assert.True(task.IsCompleted, "Sync did not finish");
+        task.GetAwaiter().GetResult();
+    }
 }

@@ -20,7 +20,7 @@ using Microsoft.Win32;
 
 internal sealed class YelpyClient : Form
 {
-    const string SiteOrigin = "https://runfeedback.example/";
+    static readonly string SiteOrigin = Environment.GetEnvironmentVariable("YELPY_SITE") ?? "https://runfeedback.example/";
     const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
     const int WindowWidth = 576, WindowHeight = 424;
     static readonly string[] Criteria = { "instanzkenntnis", "rollenbeherrschung", "team", "fuehrung" };
