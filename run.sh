@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # ./run.sh test: builds the client, the site stand-in and the tests, and runs the tests under Mono and Xvfb.
-# ./run.sh start: builds and starts the client.
+# ./run.sh start [dir]: builds, makes the WoW Forever stand-in in dir and starts the site stand-in and the client.
 set -euo pipefail
 cd "$(dirname "$0")"
 sudo=$([ "$(id -u)" = 0 ] || echo sudo)
@@ -14,6 +14,10 @@ case "${1:-}" in
     HOME=$(mktemp -d) xvfb-run -a mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
       tests/YelpyClient.Tests/bin/Debug/net48/YelpyClient.Tests.dll ;;
   start)
-    mono src/BurningCrusadeEchoClient/bin/Debug/net48/BurningCrusadeEchoClient.exe ;;
-  *) echo "usage: ./run.sh test | ./run.sh start" >&2; exit 2 ;;
+    site=${YELPY_SITE:-http://127.0.0.1:8080/}
+    bash stubs/wow-forever.sh "${2:-$HOME/World of Warcraft}"
+    mono stubs/RunFeedbackSite/bin/Debug/net48/RunFeedbackSite.exe "$site" &
+    trap "kill $!" EXIT
+    YELPY_SITE=$site mono src/BurningCrusadeEchoClient/bin/Debug/net48/BurningCrusadeEchoClient.exe ;;
+  *) echo "usage: ./run.sh test | ./run.sh start [dir]" >&2; exit 2 ;;
 esac
