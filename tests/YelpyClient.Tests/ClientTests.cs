@@ -15,7 +15,7 @@ public class ClientTests
         var seen = new List<string>();
         Action look = () => { using (var form = Yelpy.Open()) seen.Add(Yelpy.Text(form, "addonStatus")); };
         look();
-        Yelpy.Forever(home, version: null); look();
+        Yelpy.Forever(home, addon: false); look();
         Yelpy.Forever(home, companion: false); look();
         File.WriteAllText(Path.Combine(addon, "Companion.lua"), ""); look();
         File.WriteAllText(Path.Combine(addon, "CompanionRatings.lua"), ""); look();

@@ -38,24 +38,24 @@ static class Yelpy
         return home;
     }
 
-    /// <summary>A WoW Forever folder with Wow.exe, chosen in wow-folder.txt; with the add-on when a version is given.</summary>
-    public static string Forever(string home, string version = "1.4.0", bool companion = true)
+    /// <summary>A WoW Forever folder with Wow.exe, chosen in wow-folder.txt; with the add-on 1.4.0 unless told otherwise.</summary>
+    public static string Forever(string home, bool addon = true, bool companion = true)
     {
-        string folder = Path.Combine(home, "World of Warcraft", "_forever_"), addon = Path.Combine(folder, "Interface", "AddOns", "DungeonEcho");
+        string folder = Path.Combine(home, "World of Warcraft", "_forever_"), addons = Path.Combine(folder, "Interface", "AddOns", "DungeonEcho");
         Directory.CreateDirectory(folder);
         File.WriteAllText(Path.Combine(folder, "Wow.exe"), "");
         File.WriteAllText(Path.Combine(home, "Yelpy", "wow-folder.txt"), folder + Environment.NewLine);
-        if (version == null) return folder;
-        Directory.CreateDirectory(addon);
-        File.WriteAllText(Path.Combine(addon, "DungeonEcho.toc"), "## Interface: 20504\n## Version: " + version + "\n");
-        if (companion) foreach (string file in new[] { "Companion.lua", "CompanionRatings.lua" }) File.WriteAllText(Path.Combine(addon, file), "");
+        if (!addon) return folder;
+        Directory.CreateDirectory(addons);
+        File.WriteAllText(Path.Combine(addons, "DungeonEcho.toc"), "## Interface: 20504\n## Version: 1.4.0\n");
+        if (companion) foreach (string file in new[] { "Companion.lua", "CompanionRatings.lua" }) File.WriteAllText(Path.Combine(addons, file), "");
         return folder;
     }
 
     public static Form Open() { return (Form)Activator.CreateInstance(Client, true); }
     public static T Field<T>(Form form, string name) { return (T)Client.GetField(name, Members).GetValue(form); }
     public static string Text(Form form, string control) { return Field<Control>(form, control).Text; }
-    public static object Call(Form form, string method, params object[] args) { return Client.GetMethod(name: method, bindingAttr: Members).Invoke(form, args); }
+    public static object Call(Form form, string method, params object[] args) { return Client.GetMethod(method, Members).Invoke(form, args); }
 
     /// <summary>Runs the form's Sync as its timer does: on the window's thread, with its messages pumped.</summary>
     public static void Sync(Form form)
