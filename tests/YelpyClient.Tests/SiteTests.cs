@@ -26,19 +26,19 @@ public class SiteTests : IDisposable
     {
         return "{\"actor\":\"" + actor + "\",\"peer\":\"" + peer + "\",\"proof\":\"" + Proof + "\"" + review + "}";
     }
-    static void Confirm(System.Windows.Forms.Form form)
+    static void Confirm(string key)
     {
-        Post("client/" + Yelpy.Call(form, "Digest", Yelpy.Field<string>(form, "token")), "");
+        Post("client/" + Yelpy.Call(null, "Digest", key), "");
     }
     static string Entry(string kind, string actor, string peer, long observed, string review = "")
     {
-        return "\"YELPY2|" + kind + "|" + Proof + "|" + Uri.EscapeDataString(actor) + "|" + Uri.EscapeDataString(peer) + "|Die%20Dampfkammer|" + observed + review + "\",";
+        return "YELPY2|" + kind + "|" + Proof + "|" + Uri.EscapeDataString(actor) + "|" + Uri.EscapeDataString(peer) + "|Die%20Dampfkammer|" + observed + review;
     }
     static void Outbox(string folder, string account, params string[] entries)
     {
         string saved = Path.Combine(folder, "WTF", "Account", account, "SavedVariables");
         Directory.CreateDirectory(saved);
-        File.WriteAllText(Path.Combine(saved, "DungeonEcho.lua"), "DungeonEchoOutbox = {\n\t" + string.Join("\n\t", entries) + "\n}\nDungeonEchoSettings = {\n}\n");
+        File.WriteAllText(Path.Combine(saved, "DungeonEcho.lua"), "DungeonEchoOutbox = {\n\t\"" + string.Join("\",\n\t\"", entries) + "\",\n}\nDungeonEchoSettings = {\n}\n");
     }
 
     [Fact]
@@ -52,7 +52,7 @@ public class SiteTests : IDisposable
             Assert.Equal("Browser oder Verbindungsdatei konnte nicht geöffnet werden", Yelpy.Text(form, "accountStatus"));
             Yelpy.Sync(form);
             Assert.Equal("Verbindung bestätigen", Yelpy.Text(form, "accountStatus"));
-            Confirm(form);
+            Confirm(Yelpy.Field<string>(form, "token"));
             Post("freischalten", "Mara Ewigwacht");
             Yelpy.Sync(form);
             Assert.Equal("Verbunden", Yelpy.Text(form, "accountStatus"));
@@ -64,7 +64,7 @@ public class SiteTests : IDisposable
     public void PublicStarsAreWrittenAndAnUnreachableSiteIsShown()
     {
         string ratings = Path.Combine(Yelpy.Forever(home), "Interface", "AddOns", "DungeonEcho", "CompanionRatings.lua");
-        Post("client/" + Yelpy.Call(null, "Digest", "seed"), "");
+        Confirm("seed");
         foreach (string name in new[] { "Mara Ewigwacht", "Jo Ewigwacht", "Ilse Ewigwacht" }) Post("freischalten", name);
         foreach (string body in new[] { Upload("Mara Ewigwacht", "Jo Ewigwacht"), Upload("Mara Ewigwacht", "Ilse Ewigwacht"),
             Upload("Jo Ewigwacht", "Mara Ewigwacht", ",\"review\":{\"stars\":5}"), Upload("Ilse Ewigwacht", "Mara Ewigwacht", ",\"review\":{\"stars\":4}") })
@@ -109,16 +109,16 @@ public class SiteTests : IDisposable
         using (var form = Yelpy.Open())
         {
             Yelpy.Call(form, "Connect", null, EventArgs.Empty);
-            Confirm(form);
+            string token = Yelpy.Field<string>(form, "token");
+            Confirm(token);
             Yelpy.Sync(form);
             Assert.Equal("1 Bewertung(en) warten auf den Mitspieler.", Yelpy.Text(form, "status"));
             Assert.StartsWith("Letzte Bewertung übertragen um ", Yelpy.Text(form, "activity"));
-            string token = Yelpy.Field<string>(form, "token");
-            var sent = new[] { mara[0], mara[1], jo[0], jo[1], jo[2] }.Select(entry => (string)Yelpy.Call(form, "Digest", token + entry.Trim('"', ',')));
+            var sent = new[] { mara[0], mara[1], jo[0], jo[1], jo[2] }.Select(entry => (string)Yelpy.Call(form, "Digest", token + entry));
             Assert.Equal(sent.OrderBy(marker => marker), File.ReadAllLines(synced).OrderBy(marker => marker));
 
             // Udo's witness arrives, but his review waits two minutes before it is asked again.
-            Post("client/" + Yelpy.Call(null, "Digest", "udo"), "");
+            Confirm("udo");
             Post("api/companion", Upload("Udo Ewigwacht", "Mara Ewigwacht"), "udo");
             Yelpy.Sync(form);
             Assert.Equal("1 Bewertung(en) warten auf den Mitspieler.", Yelpy.Text(form, "status"));
