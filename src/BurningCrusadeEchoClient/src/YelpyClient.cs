@@ -73,11 +73,11 @@ internal sealed class YelpyClient : Form
             else if (pressed) fill = bottom;
             else if (hover) fill = ControlPaint.Light(fill, .24f);
             using (var brush = new LinearGradientBrush(rect, fill, bottom, 90f))
-            using (var green = new Pen(Enabled && (hover || primary || Focused) ? Gold : Metal))
+            using (var border = new Pen(Enabled && (hover || primary || Focused) ? Gold : Metal))
             using (var highlight = new Pen(Color.FromArgb(78, 240, 187, 121)))
             {
                 e.Graphics.FillRectangle(brush, rect);
-                e.Graphics.DrawRectangle(green, rect);
+                e.Graphics.DrawRectangle(border, rect);
                 e.Graphics.DrawRectangle(highlight, Rectangle.Inflate(rect, -3, -3));
             }
             if (Focused && ShowFocusCues)
