@@ -455,9 +455,9 @@ internal sealed class YelpyClient : Form
                     HttpResponseMessage response = await Call("api/companion", request, device);
                     using (response)
                     {
-                        int status = (int)response.StatusCode;
-                        if (status == 429 || status >= 500) { this.status.Text = "Yelpy versucht es automatisch erneut."; return; }
-                        if (status == 401) { connected = false; connect.Text = "Mit Battle.net verbinden"; SetAccount("Verbindung bestätigen", false); return; }
+                        int code = (int)response.StatusCode;
+                        if (code == 429 || code >= 500) { status.Text = "Yelpy versucht es automatisch erneut."; return; }
+                        if (code == 401) { connected = false; connect.Text = "Mit Battle.net verbinden"; SetAccount("Verbindung bestätigen", false); return; }
                         if (!response.IsSuccessStatusCode) { if (request.ContainsKey("review")) errors++; }
                         else
                         {
@@ -472,7 +472,7 @@ internal sealed class YelpyClient : Form
                 }
                 catch (Exception error) when (IsRetryable(error))
                 {
-                    this.status.Text = "Synchronisierung wartet. Yelpy versucht es automatisch erneut.";
+                    status.Text = "Synchronisierung wartet. Yelpy versucht es automatisch erneut.";
                     return;
                 }
             }
