@@ -520,7 +520,7 @@ internal sealed class YelpyClient : Form
         {
             if (!response.IsSuccessStatusCode) return false;
             string raw = await response.Content.ReadAsStringAsync();
-            if (raw.Length > 2500000) return false;
+            if (raw.Length > json.MaxJsonLength) return false;
             Dictionary<string, object> envelope = json.Deserialize<Dictionary<string, object>>(raw);
             object body;
             if (!envelope.TryGetValue("text", out body) || !(body is string)) return false;
