@@ -420,8 +420,7 @@ internal sealed class YelpyClient : Form
             if (device == null) return;
             try
             {
-                HttpResponseMessage response = await Call("api/companion", null, device);
-                using (response)
+                using (var response = await Call("api/companion", null, device))
                 {
                     connected = response.IsSuccessStatusCode;
                     if (connected)
@@ -452,8 +451,7 @@ internal sealed class YelpyClient : Form
                 if (observed < (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds - maximumOfflineMilliseconds) continue;
                 try
                 {
-                    HttpResponseMessage response = await Call("api/companion", request, device);
-                    using (response)
+                    using (var response = await Call("api/companion", request, device))
                     {
                         int code = (int)response.StatusCode;
                         if (code == 429 || code >= 500) { status.Text = "Yelpy versucht es automatisch erneut."; return; }
@@ -515,8 +513,7 @@ internal sealed class YelpyClient : Form
     async Task<bool> RefreshRatings()
     {
         string file = RatingsFile();
-        HttpResponseMessage response = await Call("api/ratings.lua?format=text", null, null);
-        using (response)
+        using (var response = await Call("api/ratings.lua?format=text", null, null))
         {
             if (!response.IsSuccessStatusCode) return false;
             string raw = await response.Content.ReadAsStringAsync();
